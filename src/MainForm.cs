@@ -10,7 +10,7 @@ namespace TrYama
         internal readonly ComboBox Folder = new ComboBox { Dock = DockStyle.Fill };
         internal readonly Label Status = new Label { Dock = DockStyle.Top, Height = 60, Padding = new Padding(6) };
         internal readonly TextBox Log = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
-        internal readonly Button ApplyButton, DisableButton, UninstallButton, ReportButton;
+        internal readonly Button ApplyButton, ReportButton;
 
         public MainForm()
         {
@@ -27,8 +27,8 @@ namespace TrYama
             top.Controls.AddRange(new Control[] { new Label { Text = "Oyun klasörü:", AutoSize = true, Anchor = AnchorStyles.Left }, Folder, browse });
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
             ApplyButton = Add(buttons, uninstaller ? "Yeniden etkinleştir" : "Kur / Güncelle", Install.Apply);
-            DisableButton = Add(buttons, "Devre dışı bırak", Install.Disable);
-            UninstallButton = Add(buttons, "Kaldır", Install.Uninstall);
+            Add(buttons, "Devre dışı bırak", Install.Disable);
+            Add(buttons, "Kaldır", Install.Uninstall);
             ReportButton = Add(buttons, "Rapor", (dir, log) => log(Install.Report(dir)));
             // Dock sırası sondan başa: üstte klasör, altında durum, düğmeler, kalan yer günlük.
             Controls.AddRange(new Control[] { Log, buttons, Status, top });
