@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Reflection;
-using System.Windows.Forms;
 using System.Security.Cryptography;
 using System.Text;
 using System.Collections.Generic;
