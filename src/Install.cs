@@ -208,7 +208,7 @@ namespace TrYama
             if (pkg != null && pkg[0] == PACKAGE_NAME)
             {
                 if (pkg[1] != PACKAGE_VERSION)
-                { d.Message = "Modern Warfare (2019) bulundu ama sürüm uyuşmuyor (" + pkg[1] + ", beklenen 1.0.9.0). Oyun güncellenmiş olabilir; bu yama yalnız desteklenen sürümde çalışır."; return d; }
+                { d.Message = "Modern Warfare (2019) bulundu ama sürüm uyuşmuyor (" + pkg[1] + ", beklenen " + PACKAGE_VERSION + "). Oyun güncellenmiş olabilir; bu yama yalnız desteklenen sürümde çalışır."; return d; }
                 d.Store = "Xbox";
             }
             else
@@ -223,7 +223,7 @@ namespace TrYama
                                       || (hdr[0] == KORSAN2021_TIMESTAMP && hdr[1] == KORSAN2021_IMAGE_SIZE))) d.Store = "Korsan";
                 else { d.Message = steamApi
                         ? "Modern Warfare (2019) Steam sürümü bulundu ama oyunun derlemesi uyuşmuyor. Oyun güncellenmiş olabilir; bu yama yalnız desteklenen derlemede çalışır."
-                        : "Modern Warfare (2019) bulundu ama bu sürüm desteklenmiyor. Yama Xbox / PC Game Pass (1.0.9.0), Steam, güncel Battle.net ve korsan (2024 Steam ve 2021 Battle.net derlemeleri) sürümlerinde çalışır. Battle.net'te oyun güncellenmiş olabilir."; return d; }
+                        : "Modern Warfare (2019) bulundu ama bu sürüm desteklenmiyor. Yama Xbox / PC Game Pass (" + PACKAGE_VERSION + "), Steam, güncel Battle.net ve korsan (2024 Steam ve 2021 Battle.net derlemeleri) sürümlerinde çalışır. Battle.net'te oyun güncellenmiş olabilir."; return d; }
             }
             string target = Path.Combine(d.Root, Bink), backup = Path.Combine(d.Root, Backup);
             if (!File.Exists(target))
@@ -554,7 +554,7 @@ namespace TrYama
             }
             string[] pkg = PackageIdentity(root ?? "");
             sb.AppendLine("paket: " + (pkg == null ? "okunamadi" : pkg[0] + " " + pkg[1])
-                + " | beklenen 38985CA0.CODMW2019PCMSGame 1.0.9.0");
+                + " | beklenen " + PACKAGE_NAME + " " + PACKAGE_VERSION);
             long[] h = ExeHeader(Path.Combine(root ?? "", Exe));
             sb.AppendLine("exe basligi: " + (h == null ? "okunamadi" : ("zaman damgasi " + h[0] + ", bellek boyutu 0x" + h[1].ToString("x")))
                 + " | Steam beklenen " + STEAM_TIMESTAMP + ", 0x" + STEAM_IMAGE_SIZE.ToString("x")
