@@ -32,10 +32,10 @@ namespace TrYama
             ReportButton = Add(buttons, "Rapor", (dir, log) => log(Install.Report(dir)));
             // Dock sırası sondan başa: üstte klasör, altında durum, düğmeler, kalan yer günlük.
             Controls.AddRange(new Control[] { Log, buttons, Status, top });
-            Folder.TextChanged += (s, e) => RefreshStatus();
             if (uninstaller) { Folder.Text = Install.SelfRoot(); Folder.Enabled = false; }
             else { Folder.Items.AddRange(Install.Scan().ToArray()); if (Folder.Items.Count > 0) Folder.SelectedIndex = 0; }
             RefreshStatus();
+            Folder.TextChanged += (s, e) => RefreshStatus();
         }
 
         Button Add(FlowLayoutPanel panel, string text, Action<string, Action<string>> op)
